@@ -13,6 +13,7 @@ internal sealed class SetupError : Exception {
     public readonly int Exit;
     public readonly int Win32;
     public SetupError(string code, int exit, int win32) : base(code) { Code = code; Exit = exit; Win32 = win32; }
+    public SetupError(string code, int exit) : this(code, exit, 0) { }
 }
 
 internal static class SetupNames {

@@ -19,6 +19,4 @@ namespace Quavito.PcAuth {
     public const string DisplayName = "なんツク PC認証";
     public const string Description = "なんツクのChrome拡張が、このPCを確かめるための係です（このPCの中だけで動き、ネットにはつながりません）。";
   }
-
-  enum JKind { String, Number, Bool, Null }
 }
