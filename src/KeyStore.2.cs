@@ -476,8 +476,7 @@ namespace Quavito.PcAuth
             try
             {
                 if (!CngKey.Exists(name, p, OpenOpt())) return "absent";
-                CngKey k = CngKey.Open(name, p, OpenOpt());
-                k.Delete();
+                using (CngKey k = CngKey.Open(name, p, OpenOpt())) k.Delete();
                 return "deleted";
             }
             catch (CryptographicException e) { return "error:" + Json.HResult(e); }

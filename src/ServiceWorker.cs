@@ -46,11 +46,11 @@ internal sealed class ServiceWorker {
             NamedPipeClientStream wake = Pipe.Connect(pipeName, out _r, 1000);
             if (wake != null) wake.Dispose();
         } catch { }
-        // The join is bounded at 5 s. The key is disposed only afterwards, and under the lock, so
-        // a request finishing late cannot observe a half-disposed key.
-        if (thread != null) thread.Join(5000);
+        // The join is bounded at 5 s. The key is disposed only when the worker has ended; a
+        // request still running after the join keeps its key until the process exits.
+        bool ended = thread == null || thread.Join(5000);
         lock (keyLock) {
-            if (cachedKey != null) { cachedKey.Dispose(); cachedKey = null; }
+            if (ended && cachedKey != null) { cachedKey.Dispose(); cachedKey = null; }
         }
     }
 
