@@ -189,9 +189,9 @@ namespace Quavito.PcAuth
             DateTime prev;
             if (TryReadTime(at, out prev))
             {
-                DateTime nowMin = DateTime.UtcNow;
-                if (nowMin < prev) Note(notes, "recreate_gap_ignored:future");
-                else if (nowMin - prev < RecreateGap)
+                DateTime now = DateTime.UtcNow;
+                if (now < prev) Note(notes, "recreate_gap_ignored:future");
+                else if (now - prev < RecreateGap)
                     throw new KeyFailure("TPM_OFF", "recreated_recently", "a recreate was started less than " + RecreateGap.TotalMinutes + " minutes ago");
             }
             else if (at != null) Note(notes, "recreate_gap_ignored:unreadable");

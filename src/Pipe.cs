@@ -243,9 +243,9 @@ namespace Quavito.PcAuth
         // Other PeekNamedPipe failures return "error:<code>".
         public static string WaitPeerDone(PipeStream s, int timeoutMs)
         {
-            const int SLICE = 50;
+            const int ShortPolls = 50;
             Stopwatch sw = Stopwatch.StartNew();
-            int slices = 0;
+            int polls = 0;
             while (true)
             {
                 uint avail;
@@ -263,7 +263,7 @@ namespace Quavito.PcAuth
                 if (sw.ElapsedMilliseconds >= timeoutMs) return "timeout";
                 // The first 50 polls sleep 1 ms and later ones 10 ms. The timeout check comes
                 // before the sleep, so timeoutMs=0 peeks once.
-                Thread.Sleep(slices++ < SLICE ? 1 : 10);
+                Thread.Sleep(polls++ < ShortPolls ? 1 : 10);
             }
         }
 

@@ -194,11 +194,11 @@ internal sealed class RealScm : IServiceManager {
                 // Stopping an already stopped service returns at once, so Stop can be repeated
                 // safely.
                 if (st.dwCurrentState == 1) return; // stopped
-                SERVICE_STATUS disc;
+                SERVICE_STATUS status;
                 // If a stop is already pending (3), no second control is sent; the code only
                 // waits. ERROR_SERVICE_NOT_ACTIVE is tolerated because the service can stop
                 // between the query and the control call.
-                if (st.dwCurrentState != 3 && !ControlService(svc, SERVICE_CONTROL_STOP, out disc)) {
+                if (st.dwCurrentState != 3 && !ControlService(svc, SERVICE_CONTROL_STOP, out status)) {
                     int e = Marshal.GetLastWin32Error();
                     if (e != ERROR_SERVICE_NOT_ACTIVE) throw new SetupError("SERVICE_STOP", 1, e);
                 }
@@ -215,7 +215,7 @@ internal sealed class RealScm : IServiceManager {
             if (svc == IntPtr.Zero) {
                 // The 15 s budget only limits retries while the old registration is still marked
                 // for deletion. At 500 ms per try, that is roughly 30 attempts.
-                Stopwatch rm = Stopwatch.StartNew();
+                Stopwatch sw = Stopwatch.StartNew();
                 for (;;) {
                     svc = CreateServiceW(scm, "QuavitoPcAuth", "mivadex PC認証", SERVICE_ALL_ACCESS,
                         SERVICE_WIN32_OWN_PROCESS, SERVICE_AUTO_START, SERVICE_ERROR_NORMAL,
@@ -230,7 +230,7 @@ internal sealed class RealScm : IServiceManager {
                         svc = OpenSvc(scm);
                         if (svc != IntPtr.Zero) break;
                     }
-                    if (e != ERROR_SERVICE_MARKED_FOR_DELETE || rm.ElapsedMilliseconds > 15000)
+                    if (e != ERROR_SERVICE_MARKED_FOR_DELETE || sw.ElapsedMilliseconds > 15000)
                         throw new SetupError("SERVICE_CREATE", 1, e);
                     Thread.Sleep(500); // 削除マーク済みは消えるまで作成できない
                 }
@@ -256,15 +256,15 @@ internal sealed class RealScm : IServiceManager {
     static void SetRestartOnFailure(IntPtr svc) {
         // Two restart actions. Delay is in milliseconds: 5000 = 5 s. dwResetPeriod is in seconds:
         // 86400 = 24 h.
-        const int CountP = 2;
+        const int ActionCount = 2;
         int sz = Marshal.SizeOf(typeof(SC_ACTION));
-        IntPtr arr = Marshal.AllocHGlobal(sz * CountP);
+        IntPtr arr = Marshal.AllocHGlobal(sz * ActionCount);
         try {
-            for (int i = 0; i < CountP; i++)
+            for (int i = 0; i < ActionCount; i++)
                 Marshal.StructureToPtr(new SC_ACTION { Type = 1, Delay = 5000 }, new IntPtr(arr.ToInt64() + i * sz), false);
             SERVICE_FAILURE_ACTIONS fa = new SERVICE_FAILURE_ACTIONS();
             fa.dwResetPeriod = 86400;
-            fa.cActions = CountP;
+            fa.cActions = ActionCount;
             fa.lpsaActions = arr;
             ChangeFailureActions(svc, SERVICE_CONFIG_FAILURE_ACTIONS, ref fa);
         } finally { Marshal.FreeHGlobal(arr); }

@@ -42,8 +42,8 @@ internal sealed class ServiceWorker {
         stopping = true;
         // ブロック中の WaitForConnection を起こす
         try {
-            uint _r = 0;
-            NamedPipeClientStream wake = Pipe.Connect(pipeName, out _r, 1000);
+            uint serverPid = 0;
+            NamedPipeClientStream wake = Pipe.Connect(pipeName, out serverPid, 1000);
             if (wake != null) wake.Dispose();
         } catch { }
         // The join is bounded at 5 s. The key is disposed only when the worker has ended; a
@@ -113,7 +113,7 @@ internal sealed class ServiceWorker {
                 if (server != null) { try { server.Dispose(); } catch { } }
                 server = null;
                 if (stopping) break;
-                bool cachedIo = e is System.IO.IOException || e is System.TimeoutException;
+                bool ioError = e is System.IO.IOException || e is System.TimeoutException;
                 // Only the first error of a streak and every 100th after it is logged (streak 0,
                 // 100, 200, ...).
                 if (errStreak % 100 == 0)
@@ -122,7 +122,7 @@ internal sealed class ServiceWorker {
                 // IO and timeout errors retry immediately for the first three; other errors always
                 // sleep. The sleep is 100 ms per streak step up to 10: streak 5 gives 500 ms,
                 // streaks 10 to 20 give 1000 ms, and above 20 it is 2000 ms.
-                if (!cachedIo || errStreak > 3) Thread.Sleep(errStreak > 20 ? 2000 : 100 * Math.Min(errStreak, 10));
+                if (!ioError || errStreak > 3) Thread.Sleep(errStreak > 20 ? 2000 : 100 * Math.Min(errStreak, 10));
             }
         }
         } catch (Exception e) {
@@ -177,11 +177,11 @@ internal sealed class ServiceWorker {
             return null; // 回答は返さない
         }
         byte[] sig;
-        string sigKind;
+        string reason;
         try {
             string tpm = Config.TpmSim();
             if (Sim.Has(tpm, "sign-fail")) throw new CryptographicException("simulated: signing failed after the key was opened");
-            sig = Signer.SignChecked(kh.Key, text, pcId, out sigKind);
+            sig = Signer.SignChecked(kh.Key, text, pcId, out reason);
             // A null signature from SignChecked is treated as a bad request, not as a key fault.
             if (sig == null) { resultKind = "BAD_REQUEST"; return Error("BAD_REQUEST"); }
         } catch (CryptographicException) {

@@ -210,17 +210,17 @@ namespace Quavito.PcAuth {
 
         /// <summary>native messaging の manifest を組み立てる。</summary>
         public static string ManifestJson(SetupTarget t, List<string> origins) {
-            var aa = new StringBuilder("[");
+            var allowed = new StringBuilder("[");
             for (int i = 0; i < origins.Count; i++) {
-                if (i > 0) aa.Append(',');
-                aa.Append(Json.Str(origins[i]));
+                if (i > 0) allowed.Append(',');
+                allowed.Append(Json.Str(origins[i]));
             }
-            aa.Append(']');
+            allowed.Append(']');
             return new JsonObj()
                 .S("name", "com.quavito.pcauth")
                 .S("description", "Quavito PC認証アプリ（このPCの番号と署名を返すだけ）")
                 .S("path", t.ExePath).S("type", "stdio")
-                .Raw("allowed_origins", aa.ToString()).ToString();
+                .Raw("allowed_origins", allowed.ToString()).ToString();
         }
 
         static void WriteHostReg(SetupTarget t) {
