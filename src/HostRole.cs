@@ -43,7 +43,7 @@ namespace Quavito.PcAuth
             }
             catch (JsonParseError) { Reply(stdout, Error("BAD_REQUEST")); log.Write("host", null, "BAD_REQUEST"); return 0; }
             catch (BadRequest)     { Reply(stdout, Error("BAD_REQUEST")); log.Write("host", null, "BAD_REQUEST"); return 0; }
-            catch (Exception e) when (e is DecoderFallbackException) { Reply(stdout, Error("BAD_REQUEST")); log.Write("host", null, "BAD_REQUEST"); return 0; }
+            catch (DecoderFallbackException) { Reply(stdout, Error("BAD_REQUEST")); log.Write("host", null, "BAD_REQUEST"); return 0; }
 
             // Forward the raw fields, not the parsed op (a rolling upgrade can skew versions).
             var forward = Encoding.UTF8.GetBytes(
@@ -76,8 +76,7 @@ namespace Quavito.PcAuth
                 try
                 {
                     Pipe.WriteMessage(pipe, forward);
-                    var resp = Pipe.ReadMessage(pipe);
-                    return resp;
+                    return Pipe.ReadMessage(pipe);
                 }
                 catch (IOException) { return null; }
                 catch (InvalidDataException) { return null; }
@@ -93,7 +92,7 @@ namespace Quavito.PcAuth
             if (r == 0) return null;                      // normal close
             if (r < 4) throw new InvalidDataException("header_truncated");  // half a frame = protocol error
             // The length is read little-endian: bytes 10 01 00 00 give 0x110 = 272.
-            long len = (long)hdr[0] | ((long)hdr[1] << 8) | ((long)hdr[2] << 16) | ((long)hdr[3] << 24);
+            long len = hdr[0] | ((long)hdr[1] << 8) | ((long)hdr[2] << 16) | ((long)hdr[3] << 24);
             // Reading into a long keeps a high top byte from turning negative. Anything above 4096
             // is refused before the buffer is allocated.
             if (len < 0 || len > Config.MaxMessageBytes) throw new InvalidDataException("too_large");

@@ -72,34 +72,32 @@ namespace Quavito.PcAuth
             if (!hasKey)
             {
                 if (!allowCreate) throw new KeyFailure("NO_KEY", "key not found in " + p.Provider);
-                KeyHandle created2 = new KeyHandle();
-                created2.KeyType = MarkValue;
-                created2.TpmState = "ok";
-                try { created2.Key = Create(p, name, false); }
+                KeyHandle created = new KeyHandle();
+                created.KeyType = MarkValue;
+                created.TpmState = "ok";
+                try { created.Key = Create(p, name, false); }
                 catch (CryptographicException e) { throw new KeyFailure("TPM_OFF", "create_failed", "create failed " + Json.HResult(e)); }
-                created2.Created = true;
-                created2.Check = "new";
+                created.Created = true;
+                created.Check = "new";
                 // 退役した鍵のprevを新しい鍵へ持ち越さない
                 if (ReadMarkText(name + PrevSuffix) != null && DeleteExtra(name, PrevSuffix, sim, notes))
                     Note(notes, "prev_cleared:key_missing");
-                KeyHandle ok = created2;
-                ok.ElapsedMs = sw.ElapsedMilliseconds;
+                created.ElapsedMs = sw.ElapsedMilliseconds;
                 // The mark is written after the key exists, so a later "tbs=none" can tell that
                 // this PC used a TPM. A failed write is noted but does not fail the call.
-                ok.Mark = WriteMark(name, sim);
-                if (ok.Mark.StartsWith("error:", StringComparison.Ordinal)) Note(notes, "mark_write_failed:mark:" + ok.Mark.Substring(6));
-                ok.Prev = PrevFor(name, ok.Key);
-                return ok;
+                created.Mark = WriteMark(name, sim);
+                if (created.Mark.StartsWith("error:", StringComparison.Ordinal)) Note(notes, "mark_write_failed:mark:" + created.Mark.Substring(6));
+                created.Prev = PrevFor(name, created.Key);
+                return created;
             }
 
             // 既存鍵を一度当てて判定する
             OldCheck first = CheckOld(p, name, sim);
-            KeyHandle made;
+            KeyHandle done;
             if (first.Code == 0)
-                made = first.ToHandle("ok");
+                done = first.ToHandle("ok");
             else
-                made = Recover(p, name, first, sim, allowCreate, notes);
-            KeyHandle done = made;
+                done = Recover(p, name, first, sim, allowCreate, notes);
             done.ElapsedMs = sw.ElapsedMilliseconds;
             done.Mark = WriteMark(name, sim);
             // マークが書けなかったときは記録する
@@ -228,13 +226,12 @@ namespace Quavito.PcAuth
 
         public static bool LooksCleared(uint code)
         {
-            uint c = code;
             // Folds TPM-range codes that have bit 0x80 set onto 0x80280080 plus their low six
             // bits, so that variants of one TPM 2.0 format-one error compare equal. Only
             // TPM_20_E_INTEGRITY and TPM_E_PCP_WRONG_PARENT count as a cleared TPM; every other
             // code keeps the existing key.
-            if ((c & 0xFFFFF000) == 0x80280000 && (c & 0x80) != 0) c = 0x80280080 | (c & 0x3F);
-            return c == TPM_20_E_INTEGRITY || c == TPM_E_PCP_WRONG_PARENT;
+            if ((code & 0xFFFFF000) == 0x80280000 && (code & 0x80) != 0) code = 0x80280080 | (code & 0x3F);
+            return code == TPM_20_E_INTEGRITY || code == TPM_E_PCP_WRONG_PARENT;
         }
 
         /// <summary>使い捨てのプローブ鍵を作って署名し、鍵基盤の状態を調べる。</summary>

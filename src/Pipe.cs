@@ -136,9 +136,8 @@ namespace Quavito.PcAuth
                 SafePipeHandle safe = new SafePipeHandle(h, true);
                 // isConnected=false: the caller still has to wait for a client to connect before
                 // any read or write.
-                NamedPipeServerStream s = new NamedPipeServerStream(
+                return new NamedPipeServerStream(
                     PipeDirection.InOut, true, false, safe);
-                return s;
             }
             finally { if (sdPtr != IntPtr.Zero) LocalFree(sdPtr); }
         }
@@ -192,9 +191,8 @@ namespace Quavito.PcAuth
             if (!GetNamedPipeServerProcessId(h, out serverPid))
             { CloseHandle(h); return null; }
             SafePipeHandle safe = new SafePipeHandle(h, true);
-            NamedPipeClientStream c = new NamedPipeClientStream(
+            return new NamedPipeClientStream(
                 PipeDirection.InOut, false, true, safe);
-            return c;
         }
 
         // ---- framing: u32 LE length + body, ≤ MaxMessageBytes ----

@@ -179,8 +179,7 @@ internal sealed class ServiceWorker {
         byte[] sig;
         string reason;
         try {
-            string tpm = Config.TpmSim();
-            if (Sim.Has(tpm, "sign-fail")) throw new CryptographicException("simulated: signing failed after the key was opened");
+            if (Sim.Has(Config.TpmSim(), "sign-fail")) throw new CryptographicException("simulated: signing failed after the key was opened");
             sig = Signer.SignChecked(kh.Key, text, pcId, out reason);
             // A null signature from SignChecked is treated as a bad request, not as a key fault.
             if (sig == null) { resultKind = "BAD_REQUEST"; return Error("BAD_REQUEST"); }

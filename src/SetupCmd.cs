@@ -429,7 +429,6 @@ namespace Quavito.PcAuth {
             if (!DataDirSafe(t)) return "skipped-unsafe";      // 安全でないフォルダには触らない
             foreach (string f in new[] { "service.log", "service.log.old", "install.log", "install.log.old" })
                 TryDelete(Path.Combine(logDir, f));
-            const string result = "deleted";
             // Goes from the innermost folder outward and stops at the first one that is not empty,
             // because every outer folder then also still holds something.
             foreach (string d in new[] { logDir, t.DataDir, Path.GetDirectoryName(t.DataDir) }) {
@@ -437,7 +436,7 @@ namespace Quavito.PcAuth {
                 if (Directory.GetFileSystemEntries(d).Length > 0) return "dir_not_empty";
                 Directory.Delete(d, false);
             }
-            return result;
+            return "deleted";
         }
 
         /// <summary>本体ファイルを置く。通常は原子的な差し替え、使用中なら旧版を rename して退かし、
