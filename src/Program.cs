@@ -70,8 +70,8 @@ namespace Quavito.PcAuth
         {
             return new JsonObj()
                 .B("ok", true)
-                .S("build", "prod")
-                .S("hostVer", "0.3.3")
+                .S("build", Config.BuildKind)
+                .S("hostVer", Config.HostVersion)
                 .S("pipe", Config.PipeName())
                 .S("keyName", Config.KeyName())
                 .S("clr", Environment.Version.ToString())

@@ -61,7 +61,7 @@ internal sealed class ServiceWorker {
     // --console: 標準入力が閉じるまで動かす
     public void RunConsole() {
         Start();
-        Console.Out.WriteLine(new JsonObj().S("event","ready").S("pipe",pipeName).N("pid",Pid()).S("build","prod").ToString());
+        Console.Out.WriteLine(new JsonObj().S("event","ready").S("pipe",pipeName).N("pid",Pid()).S("build",Config.BuildKind).ToString());
         Console.Out.Flush();
         try {
             Stream st = Console.OpenStandardInput();
@@ -142,7 +142,7 @@ internal sealed class ServiceWorker {
         ParsedRequest req;
         try {
             string s = Utf8Strict(request);
-            Dictionary<string, JValue> f = JsonReader.ParseFlatObject(s, 4096);
+            Dictionary<string, JValue> f = JsonReader.ParseFlatObject(s, Config.MaxMessageBytes);
             req = Request.FromFields(f);
             op = req.Op;
         } catch (JsonParseError) {
@@ -192,7 +192,7 @@ internal sealed class ServiceWorker {
         }
         resultKind = "ok";
         JsonObj ok = new JsonObj().B("ok",true).S("pcId",pcId).S("pub",Convert.ToBase64String(pub))
-            .S("keyType",kh.KeyType).S("tpm",kh.TpmState).S("sig",Convert.ToBase64String(sig)).S("hostVer","0.3.3");
+            .S("keyType",kh.KeyType).S("tpm",kh.TpmState).S("sig",Convert.ToBase64String(sig)).S("hostVer",Config.HostVersion);
         // prev is emitted only when it is set and differs from the current pcId.
         if (kh.Prev != null && kh.Prev != pcId) ok.S("prev",kh.Prev);
         return Encoding.UTF8.GetBytes(ok.ToString());
@@ -227,7 +227,7 @@ internal sealed class ServiceWorker {
     }
 
     static byte[] Error(string code) {
-        return Encoding.UTF8.GetBytes(new JsonObj().B("ok",false).S("error",code).S("hostVer","0.3.3").ToString());
+        return Encoding.UTF8.GetBytes(new JsonObj().B("ok",false).S("error",code).S("hostVer",Config.HostVersion).ToString());
     }
     static string Utf8Strict(byte[] b) {
         // throwOnInvalidBytes is true, so malformed UTF-8 raises DecoderFallbackException instead

@@ -150,7 +150,7 @@ namespace Quavito.PcAuth {
 
                 Out(new JsonObj()
                     .B("ok", true).S("op", "install").S("mode", t.Mode)
-                    .S("version", "0.3.3")
+                    .S("version", Config.HostVersion)
                     .S("before", before).B("stoppedService", stopped)
                     .N("hostsFound", hosts).N("hostsKilled", killed)
                     .S("copied", copied).N("origins", origins.Count)
@@ -238,7 +238,7 @@ namespace Quavito.PcAuth {
             using (RegistryKey root = t.OpenRoot(true))
             using (RegistryKey k = root.CreateSubKey("SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Uninstall\\QuavitoPcAuth")) {
                 k.SetValue("DisplayName", "Quavito PC認証アプリ", RegistryValueKind.String);
-                k.SetValue("DisplayVersion", "0.3.3", RegistryValueKind.String);
+                k.SetValue("DisplayVersion", Config.HostVersion, RegistryValueKind.String);
                 k.SetValue("Publisher", "Quavito", RegistryValueKind.String);
                 k.SetValue("InstallLocation", t.InstallDir, RegistryValueKind.String);
                 k.SetValue("DisplayIcon", t.ExePath + ",0", RegistryValueKind.String);
@@ -565,7 +565,7 @@ namespace Quavito.PcAuth {
                     if (File.Exists(old)) File.Delete(old);
                     File.Move(f, old);
                 }
-                File.AppendAllText(f, DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + " [" + t.Mode + "] v0.3.3 " + line + Environment.NewLine, new UTF8Encoding(false));
+                File.AppendAllText(f, DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + " [" + t.Mode + "] v" + Config.HostVersion + " " + line + Environment.NewLine, new UTF8Encoding(false));
             } catch (Exception) {}   // ログの失敗でコマンドを落とさない
         }
     }
