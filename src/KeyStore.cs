@@ -27,7 +27,7 @@ namespace Quavito.PcAuth
         public const uint TPM_20_E_INTEGRITY = 0x8028009F;
         public const uint TPM_E_PCP_WRONG_PARENT = 0x8029040E;
 
-        private static readonly CngProvider pcp = new CngProvider("Microsoft Platform Crypto Provider");
+        private static readonly CngProvider pcp = new CngProvider(PcpName);
         private static readonly TimeSpan RecreateGap = TimeSpan.FromHours(1);
 
         private static CngKeyOpenOptions OpenOpt()

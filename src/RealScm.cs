@@ -108,7 +108,7 @@ internal sealed class RealScm : IServiceManager {
         return h;
     }
     static IntPtr OpenSvc(IntPtr scm) {
-        IntPtr h = OpenServiceW(scm, "QuavitoPcAuth", SERVICE_ALL_ACCESS);
+        IntPtr h = OpenServiceW(scm, ServiceText.Name, SERVICE_ALL_ACCESS);
         if (h == IntPtr.Zero) {
             int e = Marshal.GetLastWin32Error();
             // A missing service is an expected state, signalled by IntPtr.Zero. Every other open
@@ -217,7 +217,7 @@ internal sealed class RealScm : IServiceManager {
                 // for deletion. At 500 ms per try, that is roughly 30 attempts.
                 Stopwatch sw = Stopwatch.StartNew();
                 for (;;) {
-                    svc = CreateServiceW(scm, "QuavitoPcAuth", "mivadex PC認証", SERVICE_ALL_ACCESS,
+                    svc = CreateServiceW(scm, ServiceText.Name, "mivadex PC認証", SERVICE_ALL_ACCESS,
                         SERVICE_WIN32_OWN_PROCESS, SERVICE_AUTO_START, SERVICE_ERROR_NORMAL,
                         binPath, null, IntPtr.Zero, null, null, null);
                     if (svc != IntPtr.Zero) { created = true; break; }
@@ -241,7 +241,7 @@ internal sealed class RealScm : IServiceManager {
                         binPath, null, IntPtr.Zero, null, "LocalSystem", null, "mivadex PC認証"))
                     throw new SetupError("SERVICE_CONFIG", 1, Marshal.GetLastWin32Error());
                 SERVICE_DESCRIPTION d = new SERVICE_DESCRIPTION();
-                d.lpDescription = "なんツクのChrome拡張が、このPCを確かめるための係です（このPCの中だけで動き、ネットにはつながりません）。";
+                d.lpDescription = ServiceText.Description;
                 // The return values of the description and failure-action calls are not checked,
                 // so a failure in either still returns normally.
                 ChangeDescription(svc, SERVICE_CONFIG_DESCRIPTION, ref d);

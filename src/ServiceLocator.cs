@@ -37,7 +37,7 @@ internal static class ServiceLocator {
 
     // 実稼働中のサービスの PID。取得不能・非実行中は 0。
     public static int ExpectedServerPid() {
-        return QueryRunningServicePid("QuavitoPcAuth");
+        return QueryRunningServicePid(ServiceText.Name);
     }
 
     // 指定サービスの実行中 PID。取得不能・非実行中は 0。

@@ -22,7 +22,7 @@ internal static class ServiceRole {
 internal sealed class PcAuthService : ServiceBase {
     readonly ServiceWorker worker;
     public PcAuthService(string pipeName) {
-        this.ServiceName = "QuavitoPcAuth";
+        this.ServiceName = ServiceText.Name;
         // Stop and shutdown both stop the worker. Pause is not offered because the worker has no
         // paused state.
         this.CanStop = true;

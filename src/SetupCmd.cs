@@ -196,7 +196,7 @@ namespace Quavito.PcAuth {
             var list = new List<string>();
             // The built-in origin always comes first; extra origins must match OriginRe and
             // duplicates are added once.
-            list.Add("chrome-extension://aaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaa/");
+            list.Add(SetupNames.StoreOrigin);
             foreach (string a in o.Origins) {
                 if (!SetupNames.OriginRe.IsMatch(a)) throw new SetupError("BAD_ORIGIN", 2);
                 if (!list.Contains(a)) list.Add(a);
@@ -217,7 +217,7 @@ namespace Quavito.PcAuth {
             }
             allowed.Append(']');
             return new JsonObj()
-                .S("name", "com.quavito.pcauth")
+                .S("name", SetupNames.HostName)
                 .S("description", "Quavito PC認証アプリ（このPCの番号と署名を返すだけ）")
                 .S("path", t.ExePath).S("type", "stdio")
                 .Raw("allowed_origins", allowed.ToString()).ToString();
@@ -225,7 +225,7 @@ namespace Quavito.PcAuth {
 
         static void WriteHostReg(SetupTarget t) {
             using (RegistryKey root = t.OpenRoot(true))
-            using (RegistryKey k = root.CreateSubKey("SOFTWARE\\Google\\Chrome\\NativeMessagingHosts\\com.quavito.pcauth")) {
+            using (RegistryKey k = root.CreateSubKey(SetupNames.ChromeHostKey)) {
                 k.SetValue("", t.ManifestPath, RegistryValueKind.String);
             }
         }
@@ -236,7 +236,7 @@ namespace Quavito.PcAuth {
                 if (File.Exists(f)) size += new FileInfo(f).Length;
             string exe = "\"" + t.ExePath + "\"";
             using (RegistryKey root = t.OpenRoot(true))
-            using (RegistryKey k = root.CreateSubKey("SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Uninstall\\QuavitoPcAuth")) {
+            using (RegistryKey k = root.CreateSubKey(SetupNames.UninstallKey)) {
                 k.SetValue("DisplayName", "Quavito PC認証アプリ", RegistryValueKind.String);
                 k.SetValue("DisplayVersion", Config.HostVersion, RegistryValueKind.String);
                 k.SetValue("Publisher", "Quavito", RegistryValueKind.String);
@@ -258,7 +258,7 @@ namespace Quavito.PcAuth {
             try {
                 using (RegistryKey root = t.OpenRoot(false)) {
                     if (root == null) return null;
-                    using (RegistryKey k = root.OpenSubKey("SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Uninstall\\QuavitoPcAuth", false))
+                    using (RegistryKey k = root.OpenSubKey(SetupNames.UninstallKey, false))
                         return k == null ? null : k.GetValue("DisplayVersion") as string;
                 }
             } catch (Exception) {
@@ -321,7 +321,7 @@ namespace Quavito.PcAuth {
                         CheckNotReparse(copyDir);
                         CheckOwner(copyDir, "TEMP_UNSAFE", false);    // 持ち主の怪しいフォルダにコピーを置かない
                     }
-                    string copyExe = Path.Combine(copyDir, "pcauth.exe");
+                    string copyExe = Path.Combine(copyDir, SetupNames.ExeName);
                     File.WriteAllBytes(copyExe, File.ReadAllBytes(self));
                     // --confirmed stops the copy from asking again, and --parent-pid makes it wait
                     // until this process has exited and released the original executable.
@@ -344,10 +344,10 @@ namespace Quavito.PcAuth {
                 if (before != "absent") t.Scm.Delete();
                 steps.Add("service=" + before + " hosts=" + hosts + " killed=" + killed + " left=" + live);
 
-                bool hostReg = DeleteKey(t, "SOFTWARE\\Google\\Chrome\\NativeMessagingHosts\\com.quavito.pcauth");
+                bool hostReg = DeleteKey(t, SetupNames.ChromeHostKey);
                 string files = DeleteInstallFiles(t);
                 string logs = DeleteLogs(t);
-                bool entry = DeleteKey(t, "SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Uninstall\\QuavitoPcAuth");
+                bool entry = DeleteKey(t, SetupNames.UninstallKey);
                 // A copy run from the temp folder cannot delete its own running image, so it
                 // queues itself for deletion at reboot; "left" means the queue call failed or this
                 // is a dry run.
@@ -360,7 +360,7 @@ namespace Quavito.PcAuth {
 
                 string keyPcp = KeyStore.ExistsText(KeyStore.Pcp, Config.KeyName());
                 string keySoft = KeyStore.ExistsText(KeyStore.Soft, Config.KeyName());
-                string mark = KeyStore.ReadMark(Config.KeyName()) == "tpm" ? "yes" : "no";
+                string mark = KeyStore.ReadMark(Config.KeyName()) == KeyStore.MarkValue ? "yes" : "no";
                 Out(new JsonObj().B("ok", true).S("op", "uninstall").S("mode", t.Mode).S("before", before)
                     .N("hostsFound", hosts).N("hostsKilled", killed).B("hostReg", hostReg)
                     .S("files", files).S("logs", logs).B("entry", entry).S("selfCopy", selfCopy)

@@ -71,8 +71,8 @@ namespace Quavito.PcAuth {
         // 1223 is the code for a declined UAC prompt. It is told apart from real failures so the
         // user sees that nothing changed.
         if (e.NativeErrorCode == ERROR_CANCELLED) {
-          Box("Windows の確認で［いいえ］が押されたので、何も変えていません。",
-              "なんツク PC認証アプリ", MB_OK | MB_ICONINFORMATION | MB_SETFOREGROUND);
+          Box(SetupTexts.UacCancelledBody,
+              SetupTexts.DoneTitle, MB_OK | MB_ICONINFORMATION | MB_SETFOREGROUND);
           return 4;
         }
         throw;
