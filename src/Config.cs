@@ -3,7 +3,7 @@ using Microsoft.Win32;
 
 namespace Quavito.PcAuth
 {
-    /// <summary>Single source of truth for environment-dependent names (spec §4/§5).</summary>
+    /// <summary>Single source of truth for environment-dependent names.</summary>
     internal static class Config
     {
         public const string Prefix = "quavito-pcauth-v1";

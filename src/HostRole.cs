@@ -6,7 +6,7 @@ using System.Text;
 
 namespace Quavito.PcAuth
 {
-    /// <summary>Native Messaging relay. The host holds no keys (spec ①).</summary>
+    /// <summary>Native Messaging relay. The host holds no keys.</summary>
     internal static class HostRole
     {
         /// <summary>

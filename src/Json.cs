@@ -77,7 +77,7 @@ namespace Quavito.PcAuth
             return sb.ToString();
         }
 
-        /// <summary>HRESULT as #08x everywhere (log, health, bench).</summary>
+        /// <summary>HRESULT as #08x everywhere.</summary>
         public static string HResult(Exception e)
             { return "0x" + e.HResult.ToString("X8", CultureInfo.InvariantCulture); }
     }

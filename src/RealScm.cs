@@ -5,7 +5,7 @@ using System.Threading;
 
 namespace Quavito.PcAuth {
 
-// ★ 実 SCM 叩き。create/start/stop/delete/state/pid を advapi32 で。★
+// 実 SCM 叩き。create/start/stop/delete/state/pid を advapi32 で。
 internal sealed class RealScm : IServiceManager {
 
     /// <summary>
